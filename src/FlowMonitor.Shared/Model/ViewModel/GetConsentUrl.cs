@@ -1,0 +1,7 @@
+namespace FlowMonitor.Shared.Model.ViewModel
+{
+    public class GetConsentUrl
+    {
+        public string RedirectUrl { get; set; }
+    }
+}

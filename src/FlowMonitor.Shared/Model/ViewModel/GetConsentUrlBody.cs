@@ -1,0 +1,7 @@
+namespace FlowMonitor.Shared.Model.ViewModel
+{
+    public class GetConsentUrlBody
+    {
+        public string ConnectionId { get; set; }
+    }
+}
