@@ -101,13 +101,16 @@ namespace FlowMonitor.App.Tests
             Assert.Empty(page.FindAll("table"));
         }
 
-        [Fact]
-        public void AnEmptyConsentAnswerLeavesTheDialogClosed()
+        [Theory]
+        [InlineData(HttpStatusCode.OK, "", typeof(JsonException))]
+        [InlineData(HttpStatusCode.Unauthorized, "{\"title\":\"Unauthorized\"}", typeof(HttpRequestException))]
+        public void AnEmptyOrFailedConsentAnswerLeavesTheDialogClosed(HttpStatusCode status, string answer, Type error)
         {
-            api.ConsentUrl = "";
+            api.ConsentStatus = status;
+            api.ConsentUrl = answer;
             var page = Render<Connections>();
 
-            Assert.ThrowsAny<JsonException>(() => page.Find("button.btn-primary").Click());
+            Assert.Throws(error, () => page.Find("button.btn-primary").Click());
 
             Assert.Empty(page.FindAll(".modal"));
         }
@@ -131,6 +134,7 @@ namespace FlowMonitor.App.Tests
         {
             public string Connections;
             public string ConsentUrl = JsonSerializer.Serialize(new GetConsentUrl { RedirectUrl = "http://localhost:5180/signin/new-id" });
+            public HttpStatusCode ConsentStatus = HttpStatusCode.OK;
             public List<string> Sent = new List<string>();
 
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -139,7 +143,7 @@ namespace FlowMonitor.App.Tests
                 var body = request.Content == null ? "" : await request.Content.ReadAsStringAsync(cancellationToken);
                 lock (Sent) Sent.Add($"{request.Method} {path} {body}");
                 var answer = path == "api/connections" ? Connections : path.EndsWith("getConsentUrl") ? ConsentUrl : "";
-                return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(answer, Encoding.UTF8, "application/json") };
+                return new HttpResponseMessage(path.EndsWith("getConsentUrl") ? ConsentStatus : HttpStatusCode.OK) { Content = new StringContent(answer, Encoding.UTF8, "application/json") };
             }
         }
     }

@@ -202,15 +202,14 @@ namespace FlowMonitor.App.Pages
 
         /// <summary>
         /// The link is stored before Show so the dialog opens with the new URL. If the response
-        /// body is empty or not JSON, reading it throws and the dialog stays closed.
+        /// has an error status, or its body is empty or not JSON, this throws and the dialog
+        /// stays closed.
         /// </summary>
         private async Task GetConsentUrl(string connectionId = null)
         {
             var client = ClientFactory.CreateClient("FlowMonitor.API");
-            // The status code is not checked, so an error response is still parsed as a
-            // GetConsentUrl body.
             var content = (await client.PostAsJsonAsync("api/connections/getConsentUrl", 
-                new GetConsentUrlBody { ConnectionId = connectionId })).Content;
+                new GetConsentUrlBody { ConnectionId = connectionId })).EnsureSuccessStatusCode().Content;
             GetConsentUrl getConsentUrl = await content.ReadFromJsonAsync<GetConsentUrl>();
             consentUrl = getConsentUrl.RedirectUrl;
             await consentModalRef.Show();
